@@ -93,7 +93,7 @@ internal static class EntryPoint
         Byte[] update;
         try
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://203.0.113.10:30080/Otopatcher.exe");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PatchEngine.SelfUrl);
             request.UserAgent = "VALBEFEN-Patcher/2.3";
             request.Timeout = 10000;
             request.ReadWriteTimeout = 20000;

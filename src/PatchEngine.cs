@@ -12,8 +12,9 @@ using System.Text;
 internal sealed class PatchEngine
 {
     public const string Version = "2.3";
-    private const string BaseUrl = "http://203.0.113.10:30080/0.0.0.1/";
-    public const string SelfUrl = "http://203.0.113.10:30080/Otopatcher.exe";
+    private static readonly string Server = Environment.GetEnvironmentVariable("VALBEFEN_SUNUCU") ?? "http://203.0.113.10:30080/";
+    private static readonly string BaseUrl = Server + "0.0.0.1/";
+    public static readonly string SelfUrl = Server + "Otopatcher.exe";
     private readonly string root, work, log, cachePath;
     private readonly Action<string, int, int> progress;
     private readonly System.Threading.CancellationToken cancel;
@@ -237,7 +238,7 @@ internal sealed class PatchEngine
         progress("Güncelleme listesi alınıyor…", 0, 0);
         List<Item> items = new List<Item>();
         HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        using (HttpWebResponse response = (HttpWebResponse)Request("http://203.0.113.10:30080/0.0.0.1/crclist").GetResponse())
+        using (HttpWebResponse response = (HttpWebResponse)Request(BaseUrl + "crclist").GetResponse())
         using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(28591)))
         {
             string row; System.Text.RegularExpressions.Regex space = new System.Text.RegularExpressions.Regex(@"\s+");
