@@ -75,7 +75,6 @@ public static class Patcher
     {
         Assert.Equal(File.ReadAllBytes(Path.Combine(server.Folder, rel)), File.ReadAllBytes(Path.Combine(game, rel)));
     }
-
 }
 
 public class PatcherTests
