@@ -7,6 +7,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Windows.Forms;
 
@@ -108,6 +109,7 @@ internal static class EntryPoint
                 if (response.ContentLength > 0 && update.Length != response.ContentLength) return false;
             }
         }
+        catch (WebException exception) { if (exception.Response != null) exception.Response.Close(); return false; }
         catch { return false; }
         if (update.Length < 65536 || update.Length > 20971520 || update[0] != (Byte)'M' || update[1] != (Byte)'Z') return false;
         Byte[] currentBytes;
@@ -119,6 +121,8 @@ internal static class EntryPoint
             for (Int32 i = 0; i < currentBytes.Length; i++) if (currentBytes[i] != update[i]) { same = false; break; }
             if (same) return false;
         }
+        try { if (Signer(update) != Signer(currentBytes)) return false; }
+        catch { return false; }
         String next = current + ".new";
         String backup = current + "." + DateTime.Now.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".old";
         try
@@ -134,5 +138,27 @@ internal static class EntryPoint
             try { File.Delete(next); } catch { }
             return false;
         }
+    }
+
+    // Güncelleme yalnızca bu programı imzalayan sertifikayla Authenticode (SHA-256) imzalıysa alınır.
+    private static String Signer(Byte[] image)
+    {
+        Int32 optional = BitConverter.ToInt32(image, 0x3c) + 24, entry = optional + (BitConverter.ToUInt16(image, optional) == 0x20b ? 144 : 128);
+        Int32 table = BitConverter.ToInt32(image, entry), length = BitConverter.ToInt32(image, entry + 4);
+        Byte[] message = new Byte[BitConverter.ToInt32(image, table) - 8];
+        Array.Copy(image, table + 8, message, 0, message.Length);
+        SignedCms signature = new SignedCms();
+        signature.Decode(message);
+        signature.CheckSignature(true);
+        Byte[] content = signature.ContentInfo.Content;
+        using (SHA256 hash = SHA256.Create())
+        {
+            hash.TransformBlock(image, 0, optional + 64, null, 0);
+            hash.TransformBlock(image, optional + 68, entry - optional - 68, null, 0);
+            hash.TransformBlock(image, entry + 8, table - entry - 8, null, 0);
+            hash.TransformFinalBlock(image, table + length, image.Length - table - length);
+            for (Int32 i = 0; i < 32; i++) if (hash.Hash[i] != content[content.Length - 32 + i]) throw new CryptographicException("İmza dosyayla uyuşmuyor.");
+        }
+        return signature.SignerInfos[0].Certificate.Thumbprint;
     }
 }

@@ -183,7 +183,7 @@ internal sealed class PatchEngine
                     {
                         rejected.Close(); skipped = true;
                     }
-                    else throw;
+                    else { if (rejected != null) rejected.Close(); throw; }
                 }
                 if (!skipped) using (HttpWebResponse response = rangeResponse)
                 {
@@ -238,7 +238,10 @@ internal sealed class PatchEngine
         progress("Güncelleme listesi alınıyor…", 0, 0);
         List<Item> items = new List<Item>();
         HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        using (HttpWebResponse response = (HttpWebResponse)Request(BaseUrl + "crclist").GetResponse())
+        HttpWebResponse listResponse;
+        try { listResponse = (HttpWebResponse)Request(BaseUrl + "crclist").GetResponse(); }
+        catch (WebException ex) { if (ex.Response != null) ex.Response.Close(); throw; }
+        using (HttpWebResponse response = listResponse)
         using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(28591)))
         {
             string row; System.Text.RegularExpressions.Regex space = new System.Text.RegularExpressions.Regex(@"\s+");

@@ -58,14 +58,38 @@ public static class Patcher
         return game;
     }
 
-    public static int Run(string game, Server server, string arguments)
+    public static Process Start(string game, Server server, string arguments)
     {
         ProcessStartInfo start = new ProcessStartInfo(Path.Combine(game, "Otopatcher.exe"), arguments) { UseShellExecute = false };
         start.EnvironmentVariables["VALBEFEN_SUNUCU"] = server.Url;
-        using (Process process = Process.Start(start))
+        return Process.Start(start);
+    }
+
+    public static int Run(string game, Server server, string arguments)
+    {
+        using (Process process = Start(game, server, arguments))
         {
             Assert.True(process.WaitForExit(120000));
             return process.ExitCode;
+        }
+    }
+
+    // Signs the files with one new test certificate, with Mono's makecert, cert2spc and signcode.
+    public static void Sign(params string[] files)
+    {
+        string key = Path.Combine(Temp(), "imza");
+        Tool("makecert", "-n CN=VALBEFEN -sv \"" + key + ".pvk\" \"" + key + ".cer\"");
+        Tool("cert2spc", "\"" + key + ".cer\" \"" + key + ".spc\"");
+        foreach (string file in files) Tool("signcode", "-spc \"" + key + ".spc\" -v \"" + key + ".pvk\" -a sha256 \"" + file + "\"");
+    }
+
+    private static void Tool(string name, string arguments)
+    {
+        using (Process process = Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
         }
     }
 
@@ -150,16 +174,27 @@ public class PatcherTests
     }
 
     [Fact]
-    public void ADifferentPatcherOnTheServerReplacesThisOne()
+    public void OnlyAPatcherSignedLikeThisOneReplacesIt()
     {
         using (Server server = new Server())
         {
-            string game = Game();
+            string game = Game(), patcher = Path.Combine(game, "Otopatcher.exe"), signed = Path.Combine(Temp(), "Otopatcher.exe");
             byte[] update = File.ReadAllBytes(Near("metin2client.exe"));
             Array.Resize(ref update, 70000);
+            File.WriteAllBytes(signed, update);
+            Sign(patcher, signed);
+            byte[] before = File.ReadAllBytes(patcher);
             File.WriteAllBytes(Path.Combine(server.Folder, "Otopatcher.exe"), update);
+            using (Process unsigned = Start(game, server, ""))
+            {
+                Wait(() => File.Exists(Path.Combine(game, "patcher_sonuc.txt")));
+                unsigned.Kill();
+                unsigned.WaitForExit();
+            }
+            Assert.Equal(before, File.ReadAllBytes(patcher));
+            File.Copy(signed, Path.Combine(server.Folder, "Otopatcher.exe"), true);
             Assert.Equal(0, Run(game, server, ""));
-            Assert.Equal(update, File.ReadAllBytes(Path.Combine(game, "Otopatcher.exe")));
+            Assert.Equal(File.ReadAllBytes(signed), File.ReadAllBytes(patcher));
             Assert.Single(Directory.GetFiles(game, "Otopatcher.exe.*.old"));
             Wait(() => File.Exists(Path.Combine(game, "syslog.txt")));
             Assert.Contains("--guncellendi", File.ReadAllText(Path.Combine(game, "syslog.txt")));
