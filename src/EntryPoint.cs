@@ -157,7 +157,8 @@ internal static class EntryPoint
             hash.TransformBlock(image, optional + 68, entry - optional - 68, null, 0);
             hash.TransformBlock(image, entry + 8, table - entry - 8, null, 0);
             hash.TransformFinalBlock(image, table + length, image.Length - table - length);
-            for (Int32 i = 0; i < 32; i++) if (hash.Hash[i] != content[content.Length - 32 + i]) throw new CryptographicException("İmza dosyayla uyuşmuyor.");
+            Byte[] digest = hash.Hash;
+            for (Int32 i = 0; i < digest.Length; i++) if (digest[i] != content[content.Length - digest.Length + i]) throw new CryptographicException("İmza dosyayla uyuşmuyor.");
         }
         return signature.SignerInfos[0].Certificate.Thumbprint;
     }
