@@ -95,7 +95,7 @@ internal static class EntryPoint
         try
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PatchEngine.SelfUrl);
-            request.UserAgent = "VALBEFEN-Patcher/2.3";
+            request.UserAgent = "VALBEFEN-Patcher/" + PatchEngine.Version;
             request.Timeout = 10000;
             request.ReadWriteTimeout = 20000;
             request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);

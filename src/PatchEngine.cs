@@ -115,7 +115,7 @@ internal sealed class PatchEngine
     private HttpWebRequest Request(string url)
     {
         HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
-        r.UserAgent = "VALBEFEN-Patcher/2.3"; r.Timeout = 30000; r.ReadWriteTimeout = 60000;
+        r.UserAgent = "VALBEFEN-Patcher/" + Version; r.Timeout = 30000; r.ReadWriteTimeout = 60000;
         r.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
         return r;
     }
@@ -234,7 +234,7 @@ internal sealed class PatchEngine
     public void Run()
     {
         SeedLocale();
-        Log("KONTROL BASLADI v2.3 x64 " + (full ? "tam" : "hizli"));
+        Log("KONTROL BASLADI v" + Version + " x64 " + (full ? "tam" : "hizli"));
         progress("Güncelleme listesi alınıyor…", 0, 0);
         List<Item> items = new List<Item>();
         HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
