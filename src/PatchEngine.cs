@@ -82,9 +82,9 @@ internal sealed class PatchEngine
     private void SeedLocale()
     {
         // Mevcut dil dosyalarına dokunulmaz; yalnızca eksik olanlar yazılır.
-        string full = Path.Combine(root, "locale.cfg"), dotted = Path.Combine(root, "loca.cfg");
-        if (!File.Exists(full)) File.WriteAllText(full, "10012 1254 tr\r\n", Encoding.ASCII);
-        if (!File.Exists(dotted)) File.WriteAllText(dotted, "1254 tr", Encoding.ASCII);
+        string locale = Path.Combine(root, "locale.cfg"), loca = Path.Combine(root, "loca.cfg");
+        if (!File.Exists(locale)) File.WriteAllText(locale, "10012 1254 tr\r\n", Encoding.ASCII);
+        if (!File.Exists(loca)) File.WriteAllText(loca, "1254 tr", Encoding.ASCII);
     }
     private bool Include(string rel)
     {
