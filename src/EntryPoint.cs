@@ -111,7 +111,7 @@ internal static class EntryPoint
         }
         catch (WebException exception) { if (exception.Response != null) exception.Response.Close(); return false; }
         catch { return false; }
-        if (update.Length < 65536 || update.Length > 20971520 || update[0] != (Byte)'M' || update[1] != (Byte)'Z') return false;
+        if (update.Length < 65536 || update.Length > 20971520 || update[0] != 'M' || update[1] != 'Z') return false;
         Byte[] currentBytes;
         try { currentBytes = File.ReadAllBytes(current); }
         catch { return false; }
